@@ -5,6 +5,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace PelvaBex
 {
+    /// <summary>The team read from the avatar's names; Unknown when no name says.</summary>
+    public enum TeamColor { Unknown, Red, Blu }
+
     /// <summary>
     /// Tracks whether the player wears an active object named MuzzleName, and keeps the avatar,
     /// team and gun animator found from it.

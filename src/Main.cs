@@ -3,6 +3,9 @@ using MelonLoader;
 using Il2CppSLZ.Marrow.AI;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(PelvaBex.Main), "PelvaBex", "1.0.0", "PelvaBex")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace PelvaBex;
 
 public class Main : MelonMod

@@ -3,6 +3,9 @@ using UnityEngine;
 
 namespace PelvaBex;
 
+/// <summary>Where the gun is. Unknown until an equipped avatar's animator has been read.</summary>
+public enum GunState { Unknown, Stowed, Deployed }
+
 /// <summary>Deploy/retract state and the fire gate.</summary>
 public static class MediGunCore
 {

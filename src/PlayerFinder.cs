@@ -159,7 +159,7 @@ namespace PelvaBex
         }
 
         /// True if the segment muzzle->chest is clear.
-        static bool HasLineOfSight(Vector3 from, Vector3 to)
+        internal static bool HasLineOfSight(Vector3 from, Vector3 to)
         {
             var d = to - from;
             float len = d.magnitude;

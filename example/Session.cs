@@ -1,0 +1,81 @@
+// The short session the example plays, as a user would with the controllers: deploy with a double
+// tap of B, wait for the gun to charge, heal the NPC ahead for three seconds (with LabFusion, then
+// the networked player for two), release, and put the gun away with another double tap.
+using System;
+using System.IO;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
+
+namespace PelvaBex.Example
+{
+    public static class Session
+    {
+        /// <summary>Holds a button for a few frames, then lets go for a few.</summary>
+        public static void Tap(World world, Action<bool> button)
+        {
+            button(true);
+            world.Frames(3);
+            button(false);
+            world.Frames(6);
+        }
+
+        /// <summary>Two taps of B on the controller, 0.1 s apart.</summary>
+        public static void DoubleTapB(World world, OpenController controller)
+        {
+            Tap(world, down => controller.BButtonDown = down);
+            Tap(world, down => controller.BButtonDown = down);
+        }
+
+        /// <summary>The gun animator has played a second of its deploy clip.</summary>
+        public static bool GunReady(World world)
+        {
+            Animator gun = world.Player.Gun;
+            AnimatorStateInfo info = gun.GetCurrentAnimatorStateInfo(0);
+            return info.IsName(DellRig.DeployingState) && info.normalizedTime * info.length >= 1f;
+        }
+
+        /// <summary>Holds the trigger for the given seconds, then releases it for half a second.</summary>
+        public static void Fire(World world, float seconds)
+        {
+            world.Player.Right.TriggerDown = true;
+            world.Run(seconds);
+            world.Player.Right.TriggerDown = false;
+            world.Run(0.5f);
+        }
+
+        public static void Play(World world, TextWriter output)
+        {
+            Npc npc = world.Patient;
+            npc.Health.cur_hp = 0.4f;
+            npc.Health.cur_arm_lf = npc.Health.cur_leg_rt = 0.5f;
+            output.WriteLine("NPC health before: " + Describe(npc));
+
+            world.Run(0.2f);
+            DoubleTapB(world, world.Player.Right);
+            world.RunUntil(() => GunReady(world), 3f);
+            world.Frames(2);
+            Fire(world, 3f);
+
+            if (world.Remote != null)
+            {
+                output.WriteLine("Networked player health before: " + Describe(world.Remote.Health));
+                world.Player.Face(world.Remote.Rig.transform.position);
+                Fire(world, 2f);
+                world.Player.Face(npc.Root.transform.position);
+                output.WriteLine("Networked player health after: " + Describe(world.Remote.Health));
+            }
+
+            DoubleTapB(world, world.Player.Right);
+            world.Run(1.5f);
+            output.WriteLine("NPC health after: " + Describe(npc));
+        }
+
+        public static string Describe(Npc npc) =>
+            "hp " + npc.Health.cur_hp.ToString("0.00") + ", arms " + npc.Health.cur_arm_lf.ToString("0.00")
+            + "/" + npc.Health.cur_arm_rt.ToString("0.00") + ", legs " + npc.Health.cur_leg_lf.ToString("0.00")
+            + "/" + npc.Health.cur_leg_rt.ToString("0.00");
+
+        public static string Describe(Player_Health health) =>
+            health.curr_Health.ToString("0.00") + " of " + health.max_Health.ToString("0.00");
+    }
+}

@@ -1,0 +1,76 @@
+// Test helpers: every test plays fresh starts of the game, each in a fresh world, in its own empty
+// working directory (where UserData/MelonPreferences.cfg lives). The mod's state is static, so the
+// tests run one at a time; the solo collection runs first, because LabFusion and HighAlert can't
+// be unloaded once a world has loaded them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MelonLoader;
+using PelvaBex.Example;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("PelvaBex.Tests.CollectionsByName", "Tests")]
+
+namespace PelvaBex.Tests
+{
+    public static class Collections
+    {
+        public const string Solo = "1 solo", Fusion = "2 fusion", HighAlert = "3 highalert";
+    }
+
+    public sealed class CollectionsByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
+    public sealed class TestGame : IDisposable
+    {
+        private readonly string _previousDirectory = Directory.GetCurrentDirectory();
+
+        /// <summary>A fresh world in a fresh directory; the mod is started unless start is false.</summary>
+        public TestGame(bool fusion = false, bool start = true, bool patient = true)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "pelvabex-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Directory.SetCurrentDirectory(Folder);
+            MelonLogger.Echo = false;
+            World = World.Build(fusion, patient);
+            if (start) Start();
+        }
+
+        public World World { get; }
+        public string Folder { get; }
+        public DellRig Player => World.Player;
+        public Npc Patient => World.Patient;
+        public string ConfigPath => Path.Combine(Folder, "UserData", "MelonPreferences.cfg");
+        public IReadOnlyList<string> Log => MelonLogger.Lines;
+
+        public void Start() => Assert.NotNull(World.Start());
+        public void Quit() => World.Quit();
+        public void Run(float seconds) => World.Run(seconds);
+        public void Frames(int count) => World.Frames(count);
+
+        /// <summary>True once a logged line contains the text.</summary>
+        public bool Logged(string text) => Log.Any(l => l.Contains(text));
+
+        /// <summary>Deployed and charged: a double tap of B, then a second of the deploy clip.</summary>
+        public void Deploy()
+        {
+            Run(0.6f);
+            Session.DoubleTapB(World, Player.Right);
+            Assert.True(World.RunUntil(() => Session.GunReady(World), 3f));
+            Frames(2);
+        }
+
+        public void Dispose()
+        {
+            if (MelonStartup.Mods.Count > 0) World.Quit();
+            Directory.SetCurrentDirectory(_previousDirectory);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
