@@ -54,7 +54,12 @@ namespace PelvaBex.Example
             DoubleTapB(world, world.Player.Right);
             world.RunUntil(() => GunReady(world), 3f);
             world.Frames(2);
-            Fire(world, 3f);
+            output.WriteLine("Gun: " + Describe(world));
+            world.Player.Right.TriggerDown = true;
+            world.Run(3f);
+            output.WriteLine("Beam: " + DescribeBeam(world));
+            world.Player.Right.TriggerDown = false;
+            world.Run(0.5f);
 
             if (world.Remote != null)
             {
@@ -67,7 +72,25 @@ namespace PelvaBex.Example
 
             DoubleTapB(world, world.Player.Right);
             world.Run(1.5f);
+            output.WriteLine("Gun: " + Describe(world));
             output.WriteLine("NPC health after: " + Describe(npc));
+        }
+
+        /// <summary>The gun's animator state, the deploy and retract sounds, and the right hand.</summary>
+        public static string Describe(World world)
+        {
+            DellRig p = world.Player;
+            return p.Gun.CurrentState + ", deploy sound " + p.Sound("SFX_Deploy").PlayCount + "x, retract sound "
+                + p.Sound("SFX_Retract").PlayCount + "x, right hand " + (p.RightHand.GrabLock ? "locked" : "free")
+                + " (hover radius " + p.RightHand.HoverSphereRadius.ToString("0.00") + ")";
+        }
+
+        /// <summary>The beam particle, the Healing bool, the start sound and where the anchor is.</summary>
+        public static string DescribeBeam(World world)
+        {
+            DellRig p = world.Player;
+            return (p.Beam.isPlaying ? "on" : "off") + ", Healing " + p.BeamAnimator.GetBool("Healing")
+                + ", start sound " + p.Sound("SFX_BeamStart").PlayCount + "x, anchor at " + p.Anchor.position;
         }
 
         public static string Describe(Npc npc) =>

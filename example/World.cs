@@ -61,6 +61,9 @@ namespace PelvaBex.Example
             return world;
         }
 
+        /// <summary>Another local rig in place of the first, e.g. one built without some parts.</summary>
+        public void ReplacePlayer(DellRig rig) => Player = rig;
+
         /// <summary>A box of the level on the level layer, e.g. a wall.</summary>
         public static GameObject Box(string name, Vector3 center, Vector3 size)
         {

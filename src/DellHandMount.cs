@@ -57,6 +57,7 @@ namespace PelvaBex
             Team = DetectTeam(candidate, log);
             GunAnimator = FindGunAnimator(candidate, log);
             IsEquipped = true;
+            DeployConfig.ApplyProfile();
 
             log.Msg("Dell equipped: " + (AvatarRoot != null
                 ? AvatarRoot.name.Replace("(Clone)", "")

@@ -56,7 +56,7 @@ namespace PelvaBex
                     "0 = right controller, 1 = left controller");
                 _shortcut = _cat.CreateEntry("DeployShortcut", (int)DeployShortcut.DoubleTapMenuButton,
                     "Deploy shortcut",
-                    "0 double-tap menu button (B/Y), 2 hold menu button, 3 trigger + menu button, 4 grip + menu button, 5 double-click thumbstick, 6 both menu buttons (B+Y)");
+                    "0 double-tap menu button (B/Y), 1 hold menu button, 2 trigger + menu button, 3 grip + menu button, 4 double-click thumbstick, 5 both menu buttons (B+Y)");
                 _op = _cat.CreateEntry("OpMediGun", false, "OP Medi-Gun",
                     "true = instant heal + instant revive (OP profile), false = the standard Medi-Gun");
             }
@@ -71,8 +71,8 @@ namespace PelvaBex
                 log.Warning("Couldn't build the BoneMenu page (" + e.GetType().Name + ") - settings still load from MelonPreferences.cfg");
             }
 
-            // Runs even if loading failed, so MediGunProfile.Current is always set; it is Standard
-            // when _op is missing.
+            // Runs even if loading failed, so MediGunProfile.Current is always set; without _op it
+            // follows the avatar, Standard until one is worn.
             ApplyProfile();
             log.Msg("Deploy shortcut: " + Describe());
             log.Msg("Medi-Gun: " + MediGunProfile.Current.Name);
@@ -107,10 +107,10 @@ namespace PelvaBex
                 });
         }
 
-        private static void ApplyProfile() =>
+        internal static void ApplyProfile() =>
             MediGunProfile.Current = _op != null && _op.Value
                 ? MediGunProfile.OP
-                : MediGunProfile.Standard;
+                : MediGunProfile.ForAvatar(DellHandMount.AvatarRoot != null ? DellHandMount.AvatarRoot.name : null);
 
         private static void Set(MelonPreferences_Entry<int> entry, int value)
         {

@@ -21,6 +21,8 @@ namespace PelvaBex.Tests
             Assert.Contains("[PelvaBex]", cfg);
             Assert.Contains("DeployHand = 0", cfg);
             Assert.Contains("DeployShortcut = 0", cfg);
+            // Each number in the description is the value that selects the shortcut it names.
+            Assert.Contains("# 0 double-tap menu button (B/Y), 1 hold menu button, 2 trigger + menu button, 3 grip + menu button, 4 double-click thumbstick, 5 both menu buttons (B+Y)", cfg);
             Assert.Contains("OpMediGun = false", cfg);
             Page page = Page.Root.FindPage("Medi-Gun");
             Assert.Equal(new[] { "Deploy: Double-tap B (right hand)", "Hand", "Shortcut", "OP Medi-Gun" },

@@ -54,6 +54,26 @@ namespace PelvaBex.Tests
         public void Run(float seconds) => World.Run(seconds);
         public void Frames(int count) => World.Frames(count);
 
+        /// <summary>Writes the mod's settings to the .cfg, as a user would before starting.</summary>
+        public void Settings(int hand, int shortcut, bool op = false)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, "[PelvaBex]\nDeployHand = " + hand + "\nDeployShortcut = " + shortcut
+                + "\nOpMediGun = " + (op ? "true" : "false") + "\n");
+        }
+
+        /// <summary>The gun animator's current state.</summary>
+        public string GunState => Player.Gun.CurrentState;
+
+        /// <summary>Holds a button for the given frames, then lets go for the given frames.</summary>
+        public void Press(Action<bool> button, int downFrames = 3, int upFrames = 6)
+        {
+            button(true);
+            Frames(downFrames);
+            button(false);
+            Frames(upFrames);
+        }
+
         /// <summary>True once a logged line contains the text.</summary>
         public bool Logged(string text) => Log.Any(l => l.Contains(text));
 
