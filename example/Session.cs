@@ -1,6 +1,7 @@
 // The short session the example plays, as a user would with the controllers: deploy with a double
-// tap of B, wait for the gun to charge, heal the NPC ahead for three seconds (with LabFusion, then
-// the networked player for two), release, and put the gun away with another double tap.
+// tap of B, wait for the gun to charge, heal the NPC ahead for three seconds, revive a downed one
+// (with LabFusion, then heal the networked player for two), and put the gun away with another
+// double tap.
 using System;
 using System.IO;
 using Il2CppSLZ.Marrow;
@@ -60,6 +61,15 @@ namespace PelvaBex.Example
             output.WriteLine("Beam: " + DescribeBeam(world));
             world.Player.Right.TriggerDown = false;
             world.Run(0.5f);
+
+            // A downed NPC lies to the left; nobody has healed him, so the beam revives him at once.
+            Npc downed = Npc.Spawn("Downed Ford", new Vector3(-2f, 0f, 2.5f), 90f);
+            downed.Down();
+            output.WriteLine("Downed NPC before: " + Describe(downed) + (downed.Brain.isDead ? ", dead" : ""));
+            world.Player.Face(downed.Chest.position);
+            Fire(world, 1f);
+            output.WriteLine("Downed NPC after: " + Describe(downed) + (downed.Brain.isDead ? ", dead" : ", standing"));
+            world.Player.Face(npc.Chest.position);
 
             if (world.Remote != null)
             {

@@ -49,7 +49,12 @@ namespace PelvaBex.Tests
         public string ConfigPath => Path.Combine(Folder, "UserData", "MelonPreferences.cfg");
         public IReadOnlyList<string> Log => MelonLogger.Lines;
 
-        public void Start() => Assert.NotNull(World.Start());
+        /// <summary>Starts the game; one start at a time, as one game process runs one copy of the mod.</summary>
+        public void Start()
+        {
+            Assert.Empty(MelonStartup.Mods);
+            Assert.NotNull(World.Start());
+        }
         public void Quit() => World.Quit();
         public void Run(float seconds) => World.Run(seconds);
         public void Frames(int count) => World.Frames(count);
