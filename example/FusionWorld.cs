@@ -1,9 +1,11 @@
 // The multiplayer part of the world, with LabFusion loaded: a server open, the avatar's Fusion SDK
 // entities, NPCs registered as network entities, and a networked player. Every method here is
 // kept out of line, so a world without LabFusion never loads its assembly.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
+using Il2CppSLZ.Marrow.Combat;
 using LabFusion.Entities;
 using LabFusion.Marrow.Integration;
 using LabFusion.Network;
@@ -22,14 +24,16 @@ namespace PelvaBex.Example
         public const byte RemoteId = 1;
 
         /// <summary>
-        /// Opens the server: the avatar gets its SDK entities, the patient is registered as a
-        /// network entity owned by the networked player, who stands ahead to the right.
+        /// Opens the server: the local player is player 0, the avatar gets its SDK entities, the
+        /// patient is registered as a network entity owned by the networked player, who stands
+        /// ahead to the right.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Open(World world)
         {
             NetworkInfo.HasServer = true;
             PlayerIDManager.LocalSmallID = 0;
+            NetworkPlayerManager.AddPlayer(new NetworkPlayer(new PlayerID(0), world.Player.Rig));
             AddSdkEntities(world.Player, true);
             if (world.Patient != null) Register(world.Patient, 100, RemoteId);
             world.Remote = RemotePlayer.Spawn(RemoteId, new Vector3(1.5f, 0f, 3f));
@@ -64,6 +68,28 @@ namespace PelvaBex.Example
             var entity = new NetworkEntity(id) { IsRegistered = true, OwnerSmallID = owner };
             IMarrowEntityExtender.Cache.Add(npc.Entity, entity);
             return entity;
+        }
+
+        /// <summary>The networked player hits the local one, as LabFusion reports it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void PunchDell(World world, float damage = 1f, byte by = RemoteId) =>
+            LocalHealth.RaiseAttackedByPlayer(new Attack { damage = damage }, PlayerDamageReceiver.BodyPart.Chest, new PlayerID(by));
+
+        /// <summary>What went out over the avatar's RPC entities, and who owns the patient.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string Describe(World world)
+        {
+            var parts = new List<string>();
+            foreach (string name in EventNames)
+            {
+                RPCEvent e = Event(world.Player, name);
+                if (e != null) parts.Add(name + " " + e.Invocations + "x");
+            }
+            RPCVector3 target = Target(world.Player);
+            if (target != null) parts.Add(TargetName + " " + target.Sets + "x, last " + target.Value);
+            NetworkEntity patient = world.Patient != null ? EntityOf(world.Patient) : null;
+            if (patient != null) parts.Add("patient owned by " + (patient.IsOwner ? "Dell" : "player " + patient.OwnerSmallID));
+            return string.Join("; ", parts);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,7 @@
 // The short session the example plays, as a user would with the controllers: deploy with a double
 // tap of B, wait for the gun to charge, heal the NPC ahead for three seconds, revive a downed one
-// (with LabFusion, then heal the networked player for two), and put the gun away with another
-// double tap.
+// (with LabFusion, then heal the networked player for two, revive him once he is down, and take
+// a punch from him), and put the gun away with another double tap.
 using System;
 using System.IO;
 using Il2CppSLZ.Marrow;
@@ -76,8 +76,13 @@ namespace PelvaBex.Example
                 output.WriteLine("Networked player health before: " + Describe(world.Remote.Health));
                 world.Player.Face(world.Remote.Rig.transform.position);
                 Fire(world, 2f);
-                world.Player.Face(npc.Root.transform.position);
                 output.WriteLine("Networked player health after: " + Describe(world.Remote.Health));
+                // He goes down; healed moments ago, so the revive RPC goes out after a 6 s channel.
+                world.Remote.Health.TakeDamage(world.Remote.Health.curr_Health);
+                Fire(world, 6.5f);
+                world.Player.Face(npc.Root.transform.position);
+                FusionWorld.PunchDell(world);
+                output.WriteLine("Fusion: " + FusionWorld.Describe(world));
             }
 
             DoubleTapB(world, world.Player.Right);
