@@ -97,6 +97,13 @@ namespace PelvaBex.Example
         /// <summary>Moves the whole NPC so its feet stand at the point.</summary>
         public void MoveTo(Vector3 feet) => Root.transform.position = feet;
 
+        /// <summary>Knocked over onto its back, its chest at the point.</summary>
+        public void LieDown(Vector3 chestAt)
+        {
+            Root.transform.rotation = Root.transform.rotation * Quaternion.Euler(-90f, 0f, 0f);
+            Root.transform.position += chestAt - Chest.position;
+        }
+
         /// <summary>Health run out, as a fatal hit leaves it.</summary>
         public void Down()
         {

@@ -1,10 +1,12 @@
 // The short session the example plays, as a user would with the controllers: deploy with a double
-// tap of B, wait for the gun to charge, heal the NPC ahead for three seconds, revive a downed one
+// tap of B, wait for the gun to charge, heal the NPC ahead for three seconds while an enemy comes
+// at Dell (the healed NPC guards him), revive a downed one
 // (with LabFusion, then heal the networked player for two, revive him once he is down, and take
 // a punch from him), and put the gun away with another double tap.
 using System;
 using System.IO;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.Combat;
 using UnityEngine;
 
 namespace PelvaBex.Example
@@ -56,9 +58,15 @@ namespace PelvaBex.Example
             world.RunUntil(() => GunReady(world), 3f);
             world.Frames(2);
             output.WriteLine("Gun: " + Describe(world));
+            // An enemy comes at Dell from just behind the patient, who becomes the guard once healed.
+            Npc enemy = Npc.Spawn("Enemy Ford", new Vector3(0.8f, 0f, 4.2f), 180f);
+            enemy.AgroAt(world.PlayerProxy);
             world.Player.Right.TriggerDown = true;
             world.Run(3f);
             output.WriteLine("Beam: " + DescribeBeam(world));
+            output.WriteLine("Guard: " + DescribeGuard(npc, enemy));
+            // The enemy lands a punch on Dell: he is remembered as an attacker.
+            world.Player.ChestReceiver.ReceiveAttack(new Attack { damage = 1f, proxy = enemy.Proxy });
             world.Player.Right.TriggerDown = false;
             world.Run(0.5f);
 
@@ -107,6 +115,13 @@ namespace PelvaBex.Example
             return (p.Beam.isPlaying ? "on" : "off") + ", Healing " + p.BeamAnimator.GetBool("Healing")
                 + ", start sound " + p.Sound("SFX_BeamStart").PlayCount + "x, anchor at " + p.Anchor.position;
         }
+
+        /// <summary>Whom the guard targets, his swings, and his speed and puppet against the enemy's.</summary>
+        public static string DescribeGuard(Npc guard, Npc enemy) =>
+            (guard.Sensors.target == enemy.Proxy ? "targets " + enemy.Root.name : "no target") + ", " + guard.Nav.mentalState
+            + ", " + guard.Legs.Attacks + " swings, agroed speed " + guard.Nav.agroedSpeed.ToString("0.0") + " (the enemy's "
+            + enemy.Nav.agroedSpeed.ToString("0.0") + "), knock-out distance " + guard.Puppet.knockOutDistance.ToString("0.0")
+            + ", head impact " + guard.Health.minHeadImpact.ToString("0.0");
 
         public static string Describe(Npc npc) =>
             "hp " + npc.Health.cur_hp.ToString("0.00") + ", arms " + npc.Health.cur_arm_lf.ToString("0.00")

@@ -101,15 +101,6 @@ namespace PelvaBex.Example
             return condition();
         }
 
-        /// <summary>A static of the running mod, read by reflection (the mod lives in its own load context).</summary>
-        public object ModStatic(string type, string member)
-        {
-            Type t = Mod.GetType().Assembly.GetType("PelvaBex." + type, true);
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
-            PropertyInfo p = t.GetProperty(member, all);
-            return p != null ? p.GetValue(null) : t.GetField(member, all).GetValue(null);
-        }
-
         public static bool IsLoaded(string assemblyName)
         {
             foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())

@@ -239,6 +239,7 @@ namespace PelvaBex
             // update, never 225. Writing every update also re-applies any value the game has
             // changed back.
             Write(puppet, pm, s, true);   // driven here every Melon update once we own him
+            Steady(nav, s, true);
             if (puppet != null) { try { puppet.BoostImmunity(Immunity); } catch { } }
             ForceStandWatch(brain, nav, puppet, pm, s, log);
         }

@@ -90,12 +90,12 @@ namespace PelvaBex.Tests
 
             game.Patient.MoveTo(new Vector3(0f, 0f, 7f));
             game.Frames(1);
-            Assert.True((bool)game.World.ModStatic("TargetFinder", "InRangeGrace"));
+            Assert.True((bool)game.ModStatic("TargetFinder", "InRangeGrace"));
             game.Run(4.8f);
             Assert.True(game.Player.Beam.isPlaying);
             game.Run(0.3f);
             Assert.False(game.Player.Beam.isPlaying);
-            Assert.False((bool)game.World.ModStatic("TargetFinder", "InRangeGrace"));
+            Assert.False((bool)game.ModStatic("TargetFinder", "InRangeGrace"));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace PelvaBex.Tests
             game.Frames(1);
 
             Assert.Contains("[PelvaBex] Dell equipped: Dell BLU", game.Log);
-            Assert.Equal("Blu", game.World.ModStatic("DellHandMount", "Team").ToString());
+            Assert.Equal("Blu", game.ModStatic("DellHandMount", "Team").ToString());
             // The animator and the right controller are bound: a double tap of B deploys.
             game.Deploy();
             Assert.Equal(DellRig.DeployingState, game.GunState);
@@ -31,7 +31,7 @@ namespace PelvaBex.Tests
             {
                 game.Player.Wear(avatar);
                 game.Run(0.6f);
-                return game.World.ModStatic("DellHandMount", "Team").ToString();
+                return game.ModStatic("DellHandMount", "Team").ToString();
             }
 
             Assert.Equal("Red", Team("Dell RED"));
@@ -51,7 +51,7 @@ namespace PelvaBex.Tests
 
             Assert.Contains("[PelvaBex] [WARNING] Could not find an object named Body.Mech.001", game.Log);
             Assert.Contains("[PelvaBex] [WARNING] Left controller not found - left-hand deploy shortcuts won't work.", game.Log);
-            Assert.Equal("Unknown", game.World.ModStatic("MediGunCore", "State").ToString());
+            Assert.Equal("Unknown", game.ModStatic("MediGunCore", "State").ToString());
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace PelvaBex.Tests
             Assert.False(game.Player.RightHand.GrabLock);
             Assert.Equal(0f, Shader.GetGlobalFloat("_DellMG_Deployed"));
             Assert.Equal(0f, Shader.GetGlobalFloat("_DellMG_Healing"));
-            Assert.Equal("Unknown", game.World.ModStatic("MediGunCore", "State").ToString());
+            Assert.Equal("Unknown", game.ModStatic("MediGunCore", "State").ToString());
 
             // A new instance of the avatar is bound afresh and deploys with its own animator.
             game.Player.Right.TriggerDown = false;

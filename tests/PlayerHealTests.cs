@@ -41,7 +41,7 @@ namespace PelvaBex.Tests
             token = health.curr_Health;
             game.Run(2.5f);
             Assert.Equal(token + 0.02f, health.curr_Health, 4);   // then a 0.01 token a second
-            Assert.Equal(health.curr_Health - 4f, (float)game.World.ModStatic("PlayerHealer", "GivenToCurrent"), 2);
+            Assert.Equal(health.curr_Health - 4f, (float)game.ModStatic("PlayerHealer", "GivenToCurrent"), 2);
 
             game.Player.Right.TriggerDown = false;
             game.Frames(1);

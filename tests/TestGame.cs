@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MelonLoader;
 using PelvaBex.Example;
 using Xunit;
@@ -78,6 +79,22 @@ namespace PelvaBex.Tests
             button(false);
             Frames(upFrames);
         }
+
+        /// <summary>A static property or field of the running mod (it lives in its own load context).</summary>
+        public object ModStatic(string type, string member)
+        {
+            Type t = ModType(type);
+            PropertyInfo p = t.GetProperty(member, AllStatic);
+            return p != null ? p.GetValue(null) : t.GetField(member, AllStatic).GetValue(null);
+        }
+
+        /// <summary>Calls a static method of the running mod.</summary>
+        public object ModCall(string type, string method, params object[] args) =>
+            ModType(type).GetMethod(method, AllStatic).Invoke(null, args);
+
+        private const BindingFlags AllStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
+
+        private Type ModType(string type) => World.Mod.GetType().Assembly.GetType("PelvaBex." + type, true);
 
         /// <summary>True once a logged line contains the text.</summary>
         public bool Logged(string text) => Log.Any(l => l.Contains(text));
