@@ -1,11 +1,12 @@
 // The short session the example plays, as a user would with the controllers: deploy with a double
 // tap of B, wait for the gun to charge, heal the NPC ahead for three seconds while an enemy comes
-// at Dell (the healed NPC guards him), revive a downed one
+// at Dell (the healed NPC guards him; with HighAlert, with a pistol and backup), revive a downed one
 // (with LabFusion, then heal the networked player for two, revive him once he is down, and take
 // a punch from him), and put the gun away with another double tap.
 using System;
 using System.IO;
 using Il2CppSLZ.Marrow;
+using Il2CppSLZ.Marrow.AI;
 using Il2CppSLZ.Marrow.Combat;
 using UnityEngine;
 
@@ -59,12 +60,23 @@ namespace PelvaBex.Example
             world.Frames(2);
             output.WriteLine("Gun: " + Describe(world));
             // An enemy comes at Dell from just behind the patient, who becomes the guard once healed.
-            Npc enemy = Npc.Spawn("Enemy Ford", new Vector3(0.8f, 0f, 4.2f), 180f);
+            Npc enemy = Npc.Spawn("Enemy Ford", new Vector3(0.8f, 0f, 4.2f), 180f, NpcKind.PowerLegs, TriggerRefProxy.NpcType.FORD);
             enemy.AgroAt(world.PlayerProxy);
+            Gun pistol = null;
+            Npc kin = null;
+            if (world.HighAlert)
+            {
+                // With HighAlert the patient holds a pistol, and another Null Body stands by.
+                pistol = HighAlertWorld.GiveGun(npc);
+                kin = Npc.Spawn("Null Body 2", new Vector3(-2.5f, 0f, 4.5f), 180f);
+            }
             world.Player.Right.TriggerDown = true;
             world.Run(3f);
             output.WriteLine("Beam: " + DescribeBeam(world));
             output.WriteLine("Guard: " + DescribeGuard(npc, enemy));
+            if (world.HighAlert)
+                output.WriteLine("HighAlert: the guard fired " + pistol.ShotsFired + " shots, " + kin.Root.name
+                    + (kin.Sensors.target == enemy.Proxy ? " came to help against " + enemy.Root.name : " stayed put"));
             // The enemy lands a punch on Dell: he is remembered as an attacker.
             world.Player.ChestReceiver.ReceiveAttack(new Attack { damage = 1f, proxy = enemy.Proxy });
             world.Player.Right.TriggerDown = false;

@@ -20,12 +20,14 @@ namespace PelvaBex.Example
         /// <summary>Where the mod's assembly lies: beside the host's own.</summary>
         public static string ModPath => Path.Combine(AppContext.BaseDirectory, "PelvaBex.dll");
 
-        private World(bool fusion)
+        private World(bool fusion, bool highAlert)
         {
             Fusion = fusion;
+            HighAlert = highAlert;
         }
 
         public bool Fusion { get; }
+        public bool HighAlert { get; }
         public GameObject Floor { get; private set; }
         public DellRig Player { get; private set; }
 
@@ -40,9 +42,10 @@ namespace PelvaBex.Example
         /// <summary>
         /// A fresh world: the engine, the menu and the player reset, a level with a floor, the
         /// player at the origin facing +z wearing Dell, and the patient ahead. With fusion,
-        /// LabFusion is loaded and a server opened before the mod starts.
+        /// LabFusion is loaded and a server opened before the mod starts; with highAlert, HighAlert
+        /// is started.
         /// </summary>
-        public static World Build(bool fusion = false, bool patient = true)
+        public static World Build(bool fusion = false, bool highAlert = false, bool patient = true)
         {
             PlayerLoop.Reset();
             BoneLib.BoneMenu.Page.ResetRoot();
@@ -52,12 +55,13 @@ namespace PelvaBex.Example
             // LabFusion stays loaded once a world has used it, so its state is reset whenever it is.
             if (IsLoaded("LabFusion")) FusionWorld.Reset();
 
-            var world = new World(fusion);
+            var world = new World(fusion, highAlert);
             SceneManager.CreateScene("Level");
             world.Floor = Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
             world.Player = DellRig.Build();
             if (patient) world.Patient = Npc.Spawn("Null Body", new Vector3(0f, 0f, 3f), 180f);
             if (fusion) FusionWorld.Open(world);
+            if (highAlert) HighAlertWorld.Start();
             return world;
         }
 

@@ -277,6 +277,27 @@ namespace PelvaBex.Tests
         }
 
         [Fact]
+        public void AnOmniwheelGuardWithAGunHoldsItsDistanceFromTheThreat()
+        {
+            using var game = new TestGame(start: false, patient: false);
+            Npc omni = Npc.Spawn("Omni", new Vector3(0f, 0f, 2.5f), 180f, NpcKind.Omniwheel);
+            omni.Omniwheel.gun = omni.Root.AddComponent<Il2CppSLZ.Marrow.Gun>();
+            Npc enemy = Enemy(game, "Enemy", new Vector3(2f, 0f, 5f));
+            Guard(game);
+            game.Run(0.5f);
+
+            float gap = Vector3.Distance(omni.Chest.position, enemy.Chest.position);
+            Assert.Equal(Il2CppSLZ.Bonelab.BehaviourOmniwheel.EngagedMode.GroundDistanceShoot, omni.Omniwheel.engagedMode);
+            Assert.Equal(gap, omni.Nav.desiredGunDistance, 3);
+            Assert.Equal(gap, omni.Omniwheel.followDistance, 3);
+            Assert.Null(omni.Nav.PathTarget);
+
+            omni.MoveTo(new Vector3(0f, 0f, 4.3f));              // more than 3 m from Dell: back first
+            game.Run(0.5f);
+            Assert.Equal(game.Player.Chest.position, omni.Nav.PathTarget);
+        }
+
+        [Fact]
         public void UnequippingRestoresEveryGuardAndEmptiesTheThreatBook()
         {
             using var game = new TestGame(start: false);

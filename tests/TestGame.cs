@@ -33,13 +33,13 @@ namespace PelvaBex.Tests
         private readonly string _previousDirectory = Directory.GetCurrentDirectory();
 
         /// <summary>A fresh world in a fresh directory; the mod is started unless start is false.</summary>
-        public TestGame(bool fusion = false, bool start = true, bool patient = true)
+        public TestGame(bool fusion = false, bool start = true, bool patient = true, bool highAlert = false)
         {
             Folder = Path.Combine(Path.GetTempPath(), "pelvabex-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Directory.SetCurrentDirectory(Folder);
             MelonLogger.Echo = false;
-            World = World.Build(fusion, patient);
+            World = World.Build(fusion, highAlert, patient);
             if (start) Start();
         }
 
@@ -90,7 +90,7 @@ namespace PelvaBex.Tests
 
         /// <summary>Calls a static method of the running mod.</summary>
         public object ModCall(string type, string method, params object[] args) =>
-            ModType(type).GetMethod(method, AllStatic).Invoke(null, args);
+            ModType(type).GetMethod(method, AllStatic, null, Array.ConvertAll(args, a => a.GetType()), null).Invoke(null, args);
 
         private const BindingFlags AllStatic = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 

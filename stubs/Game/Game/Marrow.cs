@@ -131,12 +131,18 @@ namespace Il2CppSLZ.Marrow
     public class Gun : MonoBehaviour
     {
         public Transform firePointTransform { get; set; }
+        public int magazineSize { get; set; } = 12;
+        /// <summary>Rounds left in the magazine.</summary>
+        public int rounds { get; set; }
         public bool TriggerHeld { get; private set; }
         public int ShotsFired { get; private set; }
 
+        /// <summary>Pulls the trigger: a round goes out if there is one.</summary>
         public void Fire()
         {
             TriggerHeld = true;
+            if (rounds <= 0) return;
+            rounds--;
             ShotsFired++;
         }
 
