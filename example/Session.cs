@@ -2,7 +2,8 @@
 // tap of B, wait for the gun to charge, heal the NPC ahead for three seconds while an enemy comes
 // at Dell (the healed NPC guards him; with HighAlert, with a pistol and backup), revive a downed one
 // (with LabFusion, then heal the networked player for two, revive him once he is down, and take
-// a punch from him), and put the gun away with another double tap.
+// a punch from him), put the gun away with another double tap, then respawn and crash-save with the
+// owner's gestures.
 using System;
 using System.IO;
 using Il2CppSLZ.Marrow;
@@ -109,6 +110,24 @@ namespace PelvaBex.Example
             world.Run(1.5f);
             output.WriteLine("Gun: " + Describe(world));
             output.WriteLine("NPC health after: " + Describe(npc));
+
+            // The owner's gestures: respawn (left grip and trigger held, Y twice), then a crash save
+            // (grip, trigger and B held on both controllers).
+            DellRig p = world.Player;
+            p.Health.checkpoint = new Vector3(0f, 0f, -5f);
+            p.Health.TakeDamage(6f);
+            p.Left.GripDown = p.Left.TriggerDown = true;
+            DoubleTapB(world, p.Left);
+            p.Left.GripDown = p.Left.TriggerDown = false;
+            output.WriteLine("After the respawn: health " + Describe(p.Health) + ", at " + p.Rig.transform.position);
+            p.Left.GripDown = p.Left.TriggerDown = p.Left.BButtonDown = true;
+            p.Right.GripDown = p.Right.TriggerDown = p.Right.BButtonDown = true;
+            world.Frames(3);
+            p.Left.GripDown = p.Left.TriggerDown = p.Left.BButtonDown = false;
+            p.Right.GripDown = p.Right.TriggerDown = p.Right.BButtonDown = false;
+            world.Run(1f);
+            foreach (var load in Il2CppSLZ.Marrow.SceneStreaming.SceneStreamer.Loads)
+                output.WriteLine("Level loaded: " + load.Level + " (loading screen " + load.LoadScreen + ")");
         }
 
         /// <summary>The gun's animator state, the deploy and retract sounds, and the right hand.</summary>
