@@ -209,6 +209,23 @@ namespace PelvaBex.Tests
         }
 
         [Fact]
+        public void ARememberedAttackerIsForgottenAfter30Seconds()
+        {
+            using var game = new TestGame(start: false);
+            Npc far = Enemy(game, "Far Ford", new Vector3(0f, 0f, -20f));
+            game.Start();
+            game.Run(0.6f);
+            game.Player.ChestReceiver.ReceiveAttack(new Attack { damage = 1f, proxy = far.Proxy });
+            far.Nav.mentalState = BehaviourBaseNav.MentalState.Roam;
+
+            game.Run(30f);
+            Guard(game);
+            game.Run(0.5f);
+
+            Assert.Null(game.Patient.Sensors.target);
+        }
+
+        [Fact]
         public void WhileTheRangeGraceRunsTheGuardStopsFightingAndRegroups()
         {
             using var game = new TestGame(start: false);

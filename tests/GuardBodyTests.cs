@@ -71,6 +71,20 @@ namespace PelvaBex.Tests
         }
 
         [Fact]
+        public void AGuardWithoutAPuppetMasterIsReportedOnceAndStillEscorts()
+        {
+            using var game = new TestGame();
+            Object.Destroy(game.Patient.PuppetMaster);
+            game.Deploy();
+            game.Player.Right.TriggerDown = true;
+            game.Run(1f);
+
+            Assert.Single(game.Log, l => l == "[PelvaBex] [WARNING] [guard] Null Body has no PuppetMaster - his body is left to the game");
+            Assert.Equal(1f, game.Patient.Puppet.knockOutDistance);
+            Assert.Equal(game.Player.Chest.position, game.Patient.Nav.PathTarget);
+        }
+
+        [Fact]
         public void AGuardOnTheGroundIsNudgedToGetUpThenPutBackOnHisFeet()
         {
             using var game = new TestGame();

@@ -132,6 +132,8 @@ namespace PelvaBex.Tests
             game.Frames(2);
 
             Assert.Equal(1, FusionWorld.Event(game.Player, "MediGunReviveTest").Invocations);
+            game.Run(1.05f);                                      // still down: again after the 1 s cooldown
+            Assert.Equal(2, FusionWorld.Event(game.Player, "MediGunReviveTest").Invocations);
         }
 
         [Fact]
