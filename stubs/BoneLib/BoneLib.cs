@@ -111,7 +111,6 @@ namespace BoneLib.BoneMenu
         public Color Color { get; }
         public int MaxElements { get; }
         public IReadOnlyList<Element> Elements => _elements;
-        public IReadOnlyList<Page> Pages => _pages;
 
         /// <summary>A new menu for a fresh start of the game.</summary>
         public static void ResetRoot() { Root = new Page("Root", Color.white, 0); }

@@ -50,7 +50,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
     {
         public Il2CppReferenceArray(T[] items) : base(items) { }
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
     }
 }
 

@@ -36,15 +36,9 @@ namespace HighAlert.Behavior
 
     public abstract class Node
     {
-        public int Aborts { get; private set; }
-
         public NodeStatus Tick(NodeInput input) => OnTick(input);
 
-        public void Abort(Blackboard blackboard)
-        {
-            Aborts++;
-            OnAbort(blackboard);
-        }
+        public void Abort(Blackboard blackboard) => OnAbort(blackboard);
 
         protected abstract NodeStatus OnTick(NodeInput input);
 

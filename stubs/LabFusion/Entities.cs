@@ -41,7 +41,6 @@ namespace LabFusion.Entities
         }
 
         public void Add(MarrowEntity key, NetworkEntity value) { _entities[key] = value; }
-        public bool Remove(MarrowEntity key) => _entities.Remove(key);
         public void Clear() { _entities.Clear(); }
     }
 

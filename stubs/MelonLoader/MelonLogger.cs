@@ -27,7 +27,6 @@ namespace MelonLoader
 
         public static void Msg(string txt) => Write(CallerName(), null, txt);
         public static void Warning(string txt) => Write(CallerName(), "WARNING", txt);
-        public static void Error(string txt) => Write(CallerName(), "ERROR", txt);
 
         internal static void Write(string name, string level, string text)
         {

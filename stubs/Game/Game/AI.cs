@@ -244,13 +244,7 @@ namespace Il2CppSLZ.Bonelab
         public bool _headMounted { get; private set; }
         public ConfigurableJoint _faceJoint { get; private set; }
         public TriggerRefProxy _grappleTarget { get; private set; }
-        public int Jumps { get; private set; }
-
-        public void Jump(JumpType type)
-        {
-            jumpType = type;
-            Jumps++;
-        }
+        public void Jump(JumpType type) { jumpType = type; }
 
         /// <summary>Grabs the target's face and holds on.</summary>
         public void AttachToFace(TriggerRefProxy target)

@@ -67,8 +67,6 @@ namespace UnityEngine
         public string CurrentState => _current?.Name;
 
         public void SetTrigger(string name) { _triggers.Add(name); }
-        public void ResetTrigger(string name) { _triggers.Remove(name); }
-        public bool IsTriggerSet(string name) => _triggers.Contains(name);
 
         public void SetBool(string name, bool value) { _bools[name] = value; }
         public bool GetBool(string name) => _bools.TryGetValue(name, out bool v) && v;

@@ -40,7 +40,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(string name, float value) { Globals[name] = value; }
         public static float GetGlobalFloat(string name) => Globals.TryGetValue(name, out float v) ? v : 0f;
-        public static bool HasGlobal(string name) => Globals.ContainsKey(name);
     }
 
     public sealed class Material : Object

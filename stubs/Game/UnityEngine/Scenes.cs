@@ -46,13 +46,6 @@ namespace UnityEngine.SceneManagement
             return new Scene(data);
         }
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            ActiveData = scene.Data;
-            return true;
-        }
-
         internal static IEnumerable<Scene> Loaded()
         {
             foreach (SceneData s in _scenes.ToArray())

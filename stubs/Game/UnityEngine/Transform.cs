@@ -27,8 +27,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
 
@@ -69,7 +67,6 @@ namespace UnityEngine
             return false;
         }
 
-        public Vector3 TransformPoint(Vector3 local) => position + rotation * local;
         public Vector3 InverseTransformPoint(Vector3 world) => Quaternion.Inverse(rotation) * (world - position);
 
         public void SetParent(Transform parent) => SetParent(parent, true);
