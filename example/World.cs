@@ -1,6 +1,6 @@
 // The host's world: a fresh start of the game built from the stand-ins - a level with a floor, the
-// local player wearing the Dell avatar, NPCs, and with LabFusion a server and a networked player -
-// and the mod started in it through the MelonLoader stand-in. The example program and the tests
+// local player wearing the Dell avatar, NPCs, with LabFusion a server and a networked player, with
+// HighAlert its minds - and the mod started in it through the MelonLoader stand-in. The example program and the tests
 // both build their worlds here.
 using System;
 using System.IO;
@@ -20,15 +20,12 @@ namespace PelvaBex.Example
         /// <summary>Where the mod's assembly lies: beside the host's own.</summary>
         public static string ModPath => Path.Combine(AppContext.BaseDirectory, "PelvaBex.dll");
 
-        private World(bool fusion, bool highAlert)
+        private World(bool highAlert)
         {
-            Fusion = fusion;
             HighAlert = highAlert;
         }
 
-        public bool Fusion { get; }
         public bool HighAlert { get; }
-        public GameObject Floor { get; private set; }
         public DellRig Player { get; private set; }
 
         /// <summary>The NPC standing in front of the player, 3 m ahead.</summary>
@@ -55,9 +52,9 @@ namespace PelvaBex.Example
             // LabFusion stays loaded once a world has used it, so its state is reset whenever it is.
             if (IsLoaded("LabFusion")) FusionWorld.Reset();
 
-            var world = new World(fusion, highAlert);
+            var world = new World(highAlert);
             SceneManager.CreateScene("Level");
-            world.Floor = Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
+            Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(100f, 1f, 100f));
             world.Player = DellRig.Build();
             if (patient) world.Patient = Npc.Spawn("Null Body", new Vector3(0f, 0f, 3f), 180f);
             if (fusion) FusionWorld.Open(world);
