@@ -96,9 +96,6 @@ namespace PelvaBex.Tests
 
         private Type ModType(string type) => World.Mod.GetType().Assembly.GetType("PelvaBex." + type, true);
 
-        /// <summary>True once a logged line contains the text.</summary>
-        public bool Logged(string text) => Log.Any(l => l.Contains(text));
-
         /// <summary>Deployed and charged: a double tap of B, then a second of the deploy clip.</summary>
         public void Deploy()
         {
