@@ -129,7 +129,7 @@ namespace PelvaBex
         static Fail Check(AIBrain brain, Transform muzzle, out Vector3 point, bool checkArc)
         {
             point = Vector3.zero;
-            if (brain == null) return Fail.Gone;
+            if (brain == null || !brain.gameObject.activeInHierarchy) return Fail.Gone;
             try { point = AimOf(brain); }
             catch { return Fail.Gone; }
 

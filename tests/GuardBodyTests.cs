@@ -59,6 +59,9 @@ namespace PelvaBex.Tests
                 crab.Crablet.OnPoolDeInitialize();
                 Assert.Equal(0, (int)game.ModStatic("Bodyguard", "GuardId"));
                 Assert.False(crab.Crablet._headMounted);
+                enemy.MoveTo(new Vector3(2.5f, 0f, -2.5f));              // behind Dell: nothing else to aim at
+                game.Frames(5);                                          // the trigger is still held
+                Assert.Equal(0, (int)game.ModStatic("Bodyguard", "GuardId"));
 
                 crab.Root.SetActive(true);
                 game.Frames(2);
