@@ -1,6 +1,7 @@
 // Stand-in for HighAlert's AI nodes (HighAlert.AI, HighAlert.AI.Tasks, HighAlert.Combat): the
 // agro condition, the blackboard port to the nav, the gun nodes - pick the hand holding a gun,
 // report it loaded, turn its fire point to the blackboard's target - and the instant reload.
+using System.Runtime.CompilerServices;
 using HighAlert.Behavior;
 using HighAlert.Interaction;
 using HighAlert.MonoBehaviours;
@@ -30,6 +31,7 @@ namespace HighAlert.AI
     /// <summary>Met while the NPC is agroed at a target.</summary>
     public class AgroCondition : Node
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool EvaluateCondition(NodeInput input)
         {
             BehaviourBaseNav nav = CommonAIPorts.BehaviourBaseNavPort.GetValue(input.Blackboard);

@@ -4,6 +4,7 @@
 // blackboard learns the nav's target, and a mind whose flee check says so flees. Calming,
 // investigating, hearing a broadcast and finding a friend act on the nav when called.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HighAlert.AI;
 using HighAlert.Behavior;
 using HighAlert.Data;
@@ -43,6 +44,7 @@ namespace HighAlert
     public static class PuppetMasterHelper
     {
         /// <summary>The nearest other NPC of the same kind within the radius that is up.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool FindClosestFriend(BehaviourBaseNav nav, float radius, out BehaviourBaseNav friend)
         {
             friend = null;
@@ -116,6 +118,7 @@ namespace HighAlert.MonoBehaviours
         }
 
         /// <summary>Badly hurt: wants to run.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual bool CheckFleeCondition() => BaseNav.health != null && BaseNav.health.cur_hp < FleeHealth;
 
         /// <summary>Drops its target, stops fighting and makes off away from it.</summary>
@@ -132,6 +135,7 @@ namespace HighAlert.MonoBehaviours
         }
 
         /// <summary>Calms down: no target, back to roaming.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void CalmAggression()
         {
             if (BaseNav.sensors != null) BaseNav.sensors.target = null;
@@ -139,6 +143,7 @@ namespace HighAlert.MonoBehaviours
         }
 
         /// <summary>Goes to look at the point.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Investigate(Vector3 point)
         {
             BaseNav.SwitchMentalState(BehaviourBaseNav.MentalState.Investigate);
@@ -146,6 +151,7 @@ namespace HighAlert.MonoBehaviours
         }
 
         /// <summary>Hears a noise at the point, and goes to look.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ReceiveBroadcast(Vector3 point) => Investigate(point);
     }
 
@@ -159,6 +165,7 @@ namespace HighAlert.MonoBehaviours
         public int MeleeSearches { get; private set; }
 
         /// <summary>A humanoid also runs when both its arms are broken.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool CheckFleeCondition() =>
             base.CheckFleeCondition() || (BaseNav.health != null && BaseNav.health.cur_arm_lf <= 0f && BaseNav.health.cur_arm_rt <= 0f);
 

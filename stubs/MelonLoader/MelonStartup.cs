@@ -5,6 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using UnityEngine;
 
@@ -28,7 +31,7 @@ namespace MelonLoader
         public static MelonMod Start(string modAssemblyPath)
         {
             string path = Path.GetFullPath(modAssemblyPath);
-            Assembly assembly = new ModLoadContext(Path.GetFileNameWithoutExtension(path)).LoadFromAssemblyPath(path);
+            Assembly assembly = new ModLoadContext(Path.GetFileNameWithoutExtension(path)).LoadFromStream(new MemoryStream(FreshCopy(path)));
 
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>();
             if (info == null)
@@ -82,6 +85,24 @@ namespace MelonLoader
             new HarmonyLib.Harmony("MelonLoader").UnpatchAll();
             _mods.Clear();
             MelonPreferences.Forget();
+        }
+
+        /// <summary>
+        /// The assembly's bytes with a new module version id. Harmony finds a patch method again by
+        /// its module's version id, and every start loads another copy of the same file: without
+        /// this, a patch could call an earlier start's copy, as no fresh process would.
+        /// </summary>
+        private static byte[] FreshCopy(string path)
+        {
+            byte[] image = File.ReadAllBytes(path);
+            using (var pe = new PEReader(new MemoryStream(image)))
+            {
+                MetadataReader metadata = pe.GetMetadataReader();
+                int at = pe.PEHeaders.MetadataStartOffset + metadata.GetHeapMetadataOffset(HeapIndex.Guid)
+                    + (MetadataTokens.GetHeapOffset(metadata.GetModuleDefinition().Mvid) - 1) * 16;
+                Guid.NewGuid().ToByteArray().CopyTo(image, at);
+            }
+            return image;
         }
 
         /// <summary>The started mod loaded from this assembly, or null.</summary>
