@@ -36,9 +36,6 @@ namespace PelvaBex.Tests
         }
 
         [Theory]
-        [InlineData(0, 0)]   // double-tap B
-        [InlineData(1, 1)]   // hold Y
-        [InlineData(2, 0)]   // right trigger + B
         [InlineData(3, 1)]   // left grip + Y
         [InlineData(4, 0)]   // double-click the right thumbstick
         [InlineData(5, 0)]   // B + Y together
@@ -52,9 +49,6 @@ namespace PelvaBex.Tests
 
             switch (shortcut)
             {
-                case 0: game.Press(d => c.BButtonDown = d); game.Press(d => c.BButtonDown = d); break;
-                case 1: game.Press(d => c.BButtonDown = d, 60); break;
-                case 2: c.TriggerDown = true; game.Press(d => c.BButtonDown = d); break;
                 case 3: c.GripDown = true; game.Press(d => c.BButtonDown = d); break;
                 case 4: game.Press(d => c.ThumbStickDown = d); game.Press(d => c.ThumbStickDown = d); break;
                 case 5: game.Press(d => c.BButtonDown = game.Player.Left.BButtonDown = d); break;

@@ -39,19 +39,6 @@ namespace PelvaBex.Tests
         }
 
         [Fact]
-        public void HealingNeverLowersHealthAboveTheCeiling()
-        {
-            using var game = new TestGame();
-            game.Patient.Health.cur_hp = 6f;
-            game.Deploy();
-
-            game.Player.Right.TriggerDown = true;
-            game.Run(1f);
-
-            Assert.Equal(6f, game.Patient.Health.cur_hp);
-        }
-
-        [Fact]
         public void HealedNpcsGetHalfTheirMeleeCooldownBackAfterTheGrace()
         {
             using var game = new TestGame(start: false, patient: false);

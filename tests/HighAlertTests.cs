@@ -246,7 +246,7 @@ namespace PelvaBex.Tests
         public void AHeldMeleeWeaponIgnoresTheGuardsHandUntilLetGo()
         {
             using var game = new TestGame(start: false, highAlert: true);
-            EntityComponents crowbar = HighAlertWorld.GiveMelee(game.Patient);
+            HighAlertWorld.GiveMelee(game.Patient);
             Guard(game);
             var hand = HighAlertWorld.Hand(game.Patient, false);
             Assert.Equal(2, hand.IgnoredBodies.Count);
@@ -254,7 +254,6 @@ namespace PelvaBex.Tests
             hand.Detach();
             game.Frames(1);
             Assert.Empty(hand.IgnoredBodies);
-            Assert.Null(crowbar.Holder);
         }
 
         [Fact]

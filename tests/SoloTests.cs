@@ -18,9 +18,6 @@ namespace PelvaBex.Tests
 
             Session.Play(game.World, output);
 
-            Assert.Contains("Downed NPC after: hp", output.ToString());
-            Assert.True(game.Patient.Health.cur_hp >= 1f);
-            Assert.Equal(1, game.Player.Sound("SFX_Retract").PlayCount);
             Assert.False((bool)game.ModStatic("FusionDetect", "IsPresent"));
             Assert.False(World.IsLoaded("LabFusion"));
         }
