@@ -23,7 +23,6 @@ namespace PelvaBex.Example
         public PhysicsRig Physics { get; private set; }
         public Transform Chest { get; private set; }
         public PlayerDamageReceiver ChestReceiver { get; private set; }
-        public PlayerDamageReceiver HeadReceiver { get; private set; }
         public OpenController Right { get; private set; }
         public OpenController Left { get; private set; }
         public Hand RightHand { get; private set; }
@@ -39,7 +38,6 @@ namespace PelvaBex.Example
         public Animator Gun { get; private set; }
         public Transform Anchor { get; private set; }
         public Transform PatientFx { get; private set; }
-        public Transform PatientView { get; private set; }
         public Dictionary<string, AudioSource> Sounds { get; } = new Dictionary<string, AudioSource>();
 
         /// <summary>
@@ -69,7 +67,7 @@ namespace PelvaBex.Example
             d.Chest = Child(physics, "Chest", new Vector3(0f, 1.3f, 0f));
             d.ChestReceiver = Receiver(d.Chest, PlayerDamageReceiver.BodyPart.Chest, 0.6f, 0.2f);
             Transform head = Child(physics, "Head", new Vector3(0f, 1.65f, 0f));
-            d.HeadReceiver = Receiver(head, PlayerDamageReceiver.BodyPart.Head, 1f, 0.12f);
+            Receiver(head, PlayerDamageReceiver.BodyPart.Head, 1f, 0.12f);
             d.Constraint = Child(physics, "Constraint", Vector3.zero).gameObject.AddComponent<ConstraintTracker>();
             d.Proxy.chestTran = d.Chest;
             d.Proxy.targetHead = head;
@@ -115,7 +113,7 @@ namespace PelvaBex.Example
             PatientFx = Child(Anchor, "MediGunPatientFX", Vector3.zero);
             PatientFx.gameObject.layer = World.PlayerLayer;
             PatientFx.gameObject.AddComponent<SphereCollider>().radius = 0.3f;
-            PatientView = Child(PatientFx, "PatientView", Vector3.zero);
+            Child(PatientFx, "PatientView", Vector3.zero);
             Glow = Child(Anchor, "TF2_HealingGlow", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
 
             Transform sfx = Child(avatar, "MediGunSFX", Vector3.zero);

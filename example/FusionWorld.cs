@@ -100,7 +100,6 @@ namespace PelvaBex.Example
     /// <summary>Another player on the server, as the local game sees him: "RigManager (Networked)".</summary>
     public sealed class RemotePlayer
     {
-        public byte SmallId { get; private set; }
         public RigManager Rig { get; private set; }
         public TriggerRefProxy Proxy { get; private set; }
         public Player_Health Health { get; private set; }
@@ -112,7 +111,7 @@ namespace PelvaBex.Example
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static RemotePlayer Spawn(byte smallId, Vector3 feet)
         {
-            var p = new RemotePlayer { SmallId = smallId };
+            var p = new RemotePlayer();
             var root = new GameObject("RigManager (Networked)");
             root.transform.position = feet;
             root.transform.rotation = Quaternion.Euler(0f, 180f, 0f);

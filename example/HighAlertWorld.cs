@@ -40,11 +40,9 @@ namespace PelvaBex.Example
 
         /// <summary>A crowbar in the NPC's left hand.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static EntityComponents GiveMelee(Npc npc)
+        public static void GiveMelee(Npc npc)
         {
-            EntityComponents weapon = Weapon("Crowbar", WeaponType.Melee, npc.LeftHand.position);
-            Hand(npc, false).Attach(weapon);
-            return weapon;
+            Hand(npc, false).Attach(Weapon("Crowbar", WeaponType.Melee, npc.LeftHand.position));
         }
 
         /// <summary>A weapon entity: two bodies, and for a gun a fire point ahead of it.</summary>

@@ -20,7 +20,6 @@ namespace PelvaBex
         sealed class Entry
         {
             public TriggerRefProxy Proxy;
-            public string Why;
             public float Until;
         }
 
@@ -50,7 +49,6 @@ namespace PelvaBex
                 _entries.Add(e);
                 if (_log != null) _log.Msg("[threat] " + NameOf(t) + " - " + why);
             }
-            e.Why = why;
             e.Until = Time.time + MemorySeconds;
         }
 

@@ -20,14 +20,12 @@ namespace BoneLib.BoneMenu
 {
     public abstract class Element
     {
-        protected Element(string name, Color color)
+        protected Element(string name)
         {
             ElementName = name;
-            ElementColor = color;
         }
 
         public string ElementName { get; set; }
-        public Color ElementColor { get; set; }
 
         /// <summary>What a user's press in the menu does.</summary>
         public abstract void Press();
@@ -37,7 +35,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action _callback;
 
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) { _callback = callback; }
+        public FunctionElement(string name, Action callback) : base(name) { _callback = callback; }
 
         public override void Press() { _callback?.Invoke(); }
     }
@@ -47,7 +45,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<Enum> _callback;
 
-        public EnumElement(string name, Color color, Enum value, Action<Enum> callback) : base(name, color)
+        public EnumElement(string name, Enum value, Action<Enum> callback) : base(name)
         {
             Value = value;
             _callback = callback;
@@ -68,7 +66,7 @@ namespace BoneLib.BoneMenu
     {
         private readonly Action<bool> _callback;
 
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color)
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
         {
             Value = value;
             _callback = callback;
@@ -86,9 +84,7 @@ namespace BoneLib.BoneMenu
     /// <summary>A link on a page that opens a sub-page.</summary>
     public sealed class PageLinkElement : Element
     {
-        public PageLinkElement(Page page) : base(page.Name, page.Color) { LinkedPage = page; }
-
-        public Page LinkedPage { get; }
+        public PageLinkElement(Page page) : base(page.Name) { }
 
         public override void Press() { }
     }
@@ -98,39 +94,35 @@ namespace BoneLib.BoneMenu
         private readonly List<Element> _elements = new List<Element>();
         private readonly List<Page> _pages = new List<Page>();
 
-        private Page(string name, Color color, int maxElements)
+        private Page(string name)
         {
             Name = name;
-            Color = color;
-            MaxElements = maxElements;
         }
 
-        public static Page Root { get; private set; } = new Page("Root", Color.white, 0);
+        public static Page Root { get; private set; } = new Page("Root");
 
         public string Name { get; }
-        public Color Color { get; }
-        public int MaxElements { get; }
         public IReadOnlyList<Element> Elements => _elements;
 
         /// <summary>A new menu for a fresh start of the game.</summary>
-        public static void ResetRoot() { Root = new Page("Root", Color.white, 0); }
+        public static void ResetRoot() { Root = new Page("Root"); }
 
         public Page CreatePage(string name, Color color, int maxElements, bool createLink)
         {
-            var page = new Page(name, color, maxElements);
+            var page = new Page(name);
             _pages.Add(page);
             if (createLink) _elements.Add(new PageLinkElement(page));
             return page;
         }
 
         public FunctionElement CreateFunction(string name, Color color, Action callback) =>
-            Add(new FunctionElement(name, color, callback));
+            Add(new FunctionElement(name, callback));
 
         public EnumElement CreateEnum(string name, Color color, Enum startValue, Action<Enum> callback) =>
-            Add(new EnumElement(name, color, startValue, callback));
+            Add(new EnumElement(name, startValue, callback));
 
         public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) =>
-            Add(new BoolElement(name, color, startValue, callback));
+            Add(new BoolElement(name, startValue, callback));
 
         public Page FindPage(string name) => _pages.Find(p => p.Name == name);
 

@@ -39,20 +39,16 @@ namespace LabFusion.Network
         /// <summary>The reason given to the last Disconnect; null when none was made.</summary>
         public static string LastDisconnectReason { get; private set; }
 
-        public static int Disconnects { get; private set; }
-
         /// <summary>Leaves the server.</summary>
         public static void Disconnect(string reason)
         {
             NetworkInfo.HasServer = false;
             LastDisconnectReason = reason;
-            Disconnects++;
         }
 
         internal static void Reset()
         {
             LastDisconnectReason = null;
-            Disconnects = 0;
         }
     }
 

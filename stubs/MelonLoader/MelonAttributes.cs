@@ -11,14 +11,12 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
             Author = author;
         }
 
         /// <summary>The MelonMod type the loader creates.</summary>
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
         public string Author { get; }
     }
 

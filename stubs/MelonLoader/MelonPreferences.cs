@@ -26,7 +26,7 @@ namespace MelonLoader
             MelonPreferences_Category category = _categories.Find(c => c.Identifier == identifier);
             if (category != null) return category;
             _loaded ??= ReadFile();
-            category = new MelonPreferences_Category(identifier, display_name);
+            category = new MelonPreferences_Category(identifier);
             _categories.Add(category);
             return category;
         }
@@ -70,14 +70,12 @@ namespace MelonLoader
         /// <summary>One per entry, in creation order: puts the entry into the category's table.</summary>
         private readonly List<Action<TomlTable>> _writers = new List<Action<TomlTable>>();
 
-        internal MelonPreferences_Category(string identifier, string display_name)
+        internal MelonPreferences_Category(string identifier)
         {
             Identifier = identifier;
-            DisplayName = display_name;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         /// <summary>The entry takes the value stored in the file when it is of type T, else the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
@@ -85,7 +83,7 @@ namespace MelonLoader
             if (_entries.TryGetValue(identifier, out object existing))
                 return existing as MelonPreferences_Entry<T>
                     ?? throw new InvalidOperationException(Identifier + "." + identifier + " already exists with another type");
-            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T>(identifier, default_value, display_name, description);
+            MelonPreferences_Entry<T> entry = new MelonPreferences_Entry<T>(identifier, default_value, description);
             if (MelonPreferences_Entry<T>.TryConvert(MelonPreferences.Stored(Identifier, identifier), out T stored))
                 entry.Value = stored;
             _entries.Add(identifier, entry);
@@ -112,19 +110,15 @@ namespace MelonLoader
 
     public sealed class MelonPreferences_Entry<T>
     {
-        internal MelonPreferences_Entry(string identifier, T default_value, string display_name, string description)
+        internal MelonPreferences_Entry(string identifier, T default_value, string description)
         {
             Identifier = identifier;
-            DefaultValue = default_value;
-            DisplayName = display_name;
             Description = description;
             Value = default_value;
         }
 
         public string Identifier { get; }
-        public string DisplayName { get; }
         public string Description { get; }
-        public T DefaultValue { get; }
 
         /// <summary>Changes only memory; SaveToFile writes it.</summary>
         public T Value { get; set; }

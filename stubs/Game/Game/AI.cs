@@ -215,13 +215,12 @@ namespace Il2CppPuppetMasta
         public float _unbalancedTimer { get; set; }
         public int _getUpCount { get; set; }
         public int _lifetimeGetups { get; set; }
-        public bool ContextAttacking { get; private set; }
         public int Attacks { get; private set; }
 
         public void SwitchEngagedState(EngagedMode mode, bool force) { engagedMode = mode; }
         public void SwitchLocoState(LocoState state, float blend, bool force) { locoState = state; }
-        public void ContextAttack() { ContextAttacking = true; }
-        public void StopContextAttack() { ContextAttacking = false; }
+        public void ContextAttack() { }
+        public void StopContextAttack() { }
 
         /// <summary>A melee swing: counted, and the swing stays active for half a second.</summary>
         public void TriggerAttack()

@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { VelocityChange }
 
     public struct RaycastHit
     {
@@ -86,21 +86,12 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public float mass = 1f;
         public Vector3 velocity;
 
         public Vector3 position => transform.position;
 
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.VelocityChange: velocity += force; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                case ForceMode.Acceleration: velocity += force * Time.deltaTime; break;
-                default: velocity += force * Time.deltaTime / mass; break;
-            }
-        }
+        /// <summary>A velocity change, the only mode the mod uses.</summary>
+        public void AddForce(Vector3 force, ForceMode mode) { velocity += force; }
     }
 
     public static class Physics
