@@ -108,6 +108,10 @@ namespace PelvaBex
             else { Chest = null; Health = null; }
         }
 
+        /// <summary>A candidate at this angle and distance beats the best so far.</summary>
+        internal static bool NearerTheAim(float angle, float dist, float bestAngle, float bestDist)
+            => angle < bestAngle - 0.5f || (Mathf.Abs(angle - bestAngle) <= 0.5f && dist < bestDist);
+
         // The best candidate is the one nearest the centre of the gun's aim.
         static int FindBest(Transform muzzle)
         {
@@ -126,7 +130,7 @@ namespace PelvaBex
                 float dist = d.magnitude;
                 // The 0.5 degree band gives a tie-break on distance, so a
                 // target exactly in line is not decided by list order.
-                if (a < bestAngle - 0.5f || (Mathf.Abs(a - bestAngle) <= 0.5f && dist < bestDist))
+                if (NearerTheAim(a, dist, bestAngle, bestDist))
                 {
                     // Example: with a best of 10.0° at 4 m, a candidate at 10.4° and 3 m replaces
                     // it, while one at 9.3° replaces it whatever its distance.

@@ -114,7 +114,7 @@ namespace PelvaBex
                 float a = Vector3.Angle(muzzle.forward, d);
                 float dist = d.magnitude;
                 // Within 0.5 degrees of the best, the nearer one wins, as in PlayerFinder.
-                if (a < bestAngle - 0.5f || (Mathf.Abs(a - bestAngle) <= 0.5f && dist < bestDist))
+                if (PlayerFinder.NearerTheAim(a, dist, bestAngle, bestDist))
                 {
                     best = i; bestAngle = a; bestDist = dist; bestPoint = p;
                 }
