@@ -84,6 +84,9 @@ namespace PelvaBex
                 return;
             }
 
+            // A beam still playing on the old avatar is stopped, with its glow and sound, before
+            // its references are replaced.
+            Unbind();
             _boundRoot = avatarRoot;
             _ps = muzzle.GetComponentInChildren<ParticleSystem>(true);
             try
@@ -176,6 +179,7 @@ namespace PelvaBex
                 SafeStop();
                 // SetHealing never reads its log argument, so passing null is harmless here.
                 SetHealing(false, null);
+                MediGunSfx.BeamOff();
             }
 
             // The smoothing state (_smoothed, _frame, _offset) is kept. Going active resets it

@@ -33,6 +33,14 @@ namespace PelvaBex.Tests
             Assert.False(game.Player.BeamAnimator.GetBool("Healing"));
             Assert.Equal(1, game.Player.Sound("SFX_BeamStop").PlayCount);
             Assert.Equal(0, game.Player.Sound("SFX_NoTarget").PlayCount);
+
+            // The particle destroyed mid-beam: the start sound stops with it.
+            game.Player.Right.TriggerDown = true;
+            game.Frames(1);
+            Object.Destroy(game.Player.Beam);
+            game.Frames(1);
+            Assert.False(game.Player.Sound("SFX_BeamStart").isPlaying);
+            Assert.Equal(2, game.Player.Sound("SFX_BeamStop").PlayCount);
         }
 
         [Fact]
