@@ -556,7 +556,7 @@ namespace PelvaBex
                 if (puppet.getUpDelay != delay) { puppet.getUpDelay = delay; }
                 if (puppet.minGetUpDuration != minUp) { puppet.minGetUpDuration = minUp; }
                 if (puppet.regainPinSpeed != pin) { puppet.regainPinSpeed = pin; }
-                if (pm.muscleSpring != spring2) { pm.muscleSpring = spring2; }
+                if (pm.muscleSpring > 0f && pm.muscleSpring != spring2) { pm.muscleSpring = spring2; }
 
                 // Write through the Weight object itself.
                 if (!float.IsNaN(s.Resist))

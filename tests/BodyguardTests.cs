@@ -63,6 +63,11 @@ namespace PelvaBex.Tests
             game.Player.Right.TriggerDown = true;
             game.Run(1f);
             AssertBoosted();
+
+            // Gone limp (spring 0) while still up: the boost no longer writes his spring.
+            guard.PuppetMaster.muscleSpring = 0f;
+            game.Frames(2);
+            Assert.Equal(0f, guard.PuppetMaster.muscleSpring);
         }
 
         [Fact]
