@@ -55,9 +55,11 @@ namespace PelvaBex
             // Patient id 0 is reserved for "none", and Reset relies on it.
             if (id != _patientId) Begin(id, chest, health, log);
 
-            // A downed patient gets no heal pulses, and the reviver handles them instead.
+            // A downed patient gets no heal pulses, and the reviver handles them instead. The pulse
+            // clock moves on, so the first pulse after a revive covers one period, not the downtime.
             if (IsDown(rig, health))
             {
+                _lastPulse = Time.time;
                 PlayerReviver.Tick(id, chest.transform, log);
                 return;
             }

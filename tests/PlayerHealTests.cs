@@ -96,6 +96,12 @@ namespace PelvaBex.Tests
             Assert.Equal(1, revive.Invocations);
             game.Run(0.4f);
             Assert.Equal(2, revive.Invocations);
+
+            // Up again under the beam: one pulse's worth, not the 6 s he lay there.
+            float revived = remote.Health.curr_Health;
+            remote.Health.alive = true;
+            game.Run(0.12f);
+            Assert.InRange(remote.Health.curr_Health - revived, 0.4f, 0.6f);
         }
 
         [Fact]
