@@ -34,7 +34,7 @@ namespace PelvaBex
         public const string DeployName = "MediGunDeploy";
         public const string RetractName = "MediGunRetract";
         public const string DeployStateName = "MediGunDeployState";
-        public const float ReassertInterval = 3f;  // M8b: deploy-state resend.
+        public const float ReassertInterval = 3f;  // deploy-state resend.
         /// <summary>
         /// About 0.067 s, so throttled target sends happen at most about 15 times a second.
         /// </summary>
@@ -50,7 +50,7 @@ namespace PelvaBex
         private static RPCVector3 _target;
         private static RPCEvent _deploy;
         private static RPCEvent _retract;
-        private static RPCEvent _deployState;  // M8b late-joiner state push
+        private static RPCEvent _deployState;  // late-joiner state push
         public static bool IsBound { get; private set; }
         public static bool IsDeployBound { get; private set; }
         private static float _nextReassert;
@@ -172,7 +172,7 @@ namespace PelvaBex
 
         public static void Tick(MelonLogger.Instance log)
         {
-            ReassertDeploy();  // M8b: re-assert "deployed" state; runs before the beam binding check on purpose.
+            ReassertDeploy();  // re-assert "deployed" state; runs before the beam binding check on purpose.
             // Everything below needs the beam entities; the deploy push above does not.
             if (!IsBound) return;
 
