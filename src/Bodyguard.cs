@@ -101,7 +101,6 @@ namespace PelvaBex
                 // Nearest first, but every qualifying NPC joins; there is no cap on count.
                 near.Sort(delegate(KeyValuePair<float, AIBrain> x, KeyValuePair<float, AIBrain> y) { return x.Key.CompareTo(y.Key); });
 
-                var joined = new List<string>();
                 for (int i = 0; i < near.Count; i++)
                 {
                     AIBrain b = near[i].Value;
@@ -135,7 +134,6 @@ namespace PelvaBex
                     h.NextOwn = 0f;
                     // Clears any ThreatBook entry for the helper itself.
                     ThreatBook.Forget(SelfOf(h.Nav));
-                    joined.Add(b.name);
                 }
             }
             catch { }
@@ -836,10 +834,6 @@ namespace PelvaBex
             Pristine p;
             if (_pristine.TryGetValue(id, out p) && p.Brain != null)
             {
-                bool differs =
-                    p.Mode != _origMode || p.OmniMode != _origOmniMode ||
-                    !SameF(p.Desired, _origDesired) || !SameF(p.Melee, _origDesiredMelee) ||
-                    !SameSpeeds(p.Speeds, _origSpeeds);
                 _origMode = p.Mode;
                 _origOmniMode = p.OmniMode;
                 _origDesired = p.Desired;
@@ -1643,7 +1637,7 @@ namespace PelvaBex
             {
                 var legs = nav.TryCast<BehaviourPowerLegs>();
                 if (legs == null) return;
-                var want = (BehaviourPowerLegs.EngagedMode)(chase ? (int)BehaviourPowerLegs.EngagedMode.Walking : origMode);
+                var want = chase ? BehaviourPowerLegs.EngagedMode.Walking : (BehaviourPowerLegs.EngagedMode)origMode;
                 if (legs.engagedMode == want) return;
                 legs.SwitchEngagedState(want, true);
                 if (legs.engagedMode != want) legs.engagedMode = want;
@@ -2144,7 +2138,7 @@ namespace PelvaBex
             {
                 var omni = nav.TryCast<BehaviourOmniwheel>();
                 if (omni == null) return;
-                var want = (BehaviourOmniwheel.EngagedMode)(chase ? (int)BehaviourOmniwheel.EngagedMode.GroundCharge : origMode);
+                var want = chase ? BehaviourOmniwheel.EngagedMode.GroundCharge : (BehaviourOmniwheel.EngagedMode)origMode;
                 if (omni.engagedMode != want) omni.engagedMode = want;
             }
             catch { }
@@ -2634,7 +2628,7 @@ namespace PelvaBex
 
         static string MentalOf(BehaviourBaseNav nav)
         {
-            try { var m = nav.mentalState; return m.ToString(); }
+            try { return nav.mentalState.ToString(); }
             catch { return "?"; }
         }
 

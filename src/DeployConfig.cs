@@ -89,11 +89,11 @@ namespace PelvaBex
             {
                 // The menu passes a boxed Enum, which is unboxed to its own type before the int
                 // cast.
-                Set(_hand, (int)(DeployHand)(object)v);
+                Set(_hand, (int)(DeployHand)v);
             });
             page.CreateEnum("Shortcut", Color.white, Shortcut, (Enum v) =>
             {
-                Set(_shortcut, (int)(DeployShortcut)(object)v);
+                Set(_shortcut, (int)(DeployShortcut)v);
             });
             page.CreateBool("OP Medi-Gun", new Color(1f, 0.45f, 0.45f),
                 _op != null && _op.Value, (bool v) =>

@@ -45,7 +45,7 @@ namespace PelvaBex
                 NetworkPlayer np = null;
                 if (!NetworkPlayerManager.TryGetPlayer(id.SmallID, out np) || np == null) return;
                 // A missing RigRefs gives null here, and then nothing is registered.
-                TriggerRefProxy p = np.RigRefs ?.Proxy;
+                TriggerRefProxy p = np.RigRefs?.Proxy;
                 if (p != null) ThreatBook.Register(p, "hit Medic");
             }
             catch { }

@@ -551,12 +551,11 @@ namespace PelvaBex
                 float delay = on ? s.GetUpDelay * GetUpDelayMult : s.GetUpDelay;
                 float minUp = on ? s.MinGetUp * MinGetUpMult : s.MinGetUp;
                 float pin = on ? s.RegainPin * RegainPinMult : s.RegainPin;
-                float spring2 = on ? s.Spring * MuscleSpringMult : s.Spring;
                 if (puppet.knockOutDistance != knock) { puppet.knockOutDistance = knock; }
                 if (puppet.getUpDelay != delay) { puppet.getUpDelay = delay; }
                 if (puppet.minGetUpDuration != minUp) { puppet.minGetUpDuration = minUp; }
                 if (puppet.regainPinSpeed != pin) { puppet.regainPinSpeed = pin; }
-                if (pm.muscleSpring > 0f && pm.muscleSpring != spring2) { pm.muscleSpring = spring2; }
+                if (pm.muscleSpring > 0f && pm.muscleSpring != spring) { pm.muscleSpring = spring; }
 
                 // Write through the Weight object itself.
                 if (!float.IsNaN(s.Resist))

@@ -140,8 +140,7 @@ namespace PelvaBex
             float rate = p.DecayPerSecond;
             float grace = p.GraceSeconds;
 
-            int n = MaxTracked;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < MaxTracked; i++)
             {
                 int id = _oid[i];
                 if (id == 0) { continue; }
@@ -186,8 +185,7 @@ namespace PelvaBex
             // Refreshes an existing entry. Otherwise it takes the first free slot, and failing
             // that the slot touched longest ago.
             int oldest = 0, free = -1;
-            int n = MaxTracked;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < MaxTracked; i++)
             {
                 if (_oid[i] == id) { _otouch[i] = Time.time; _obrain[i] = brain; return; }
                 if (_oid[i] == 0 && free < 0) { free = i; }
@@ -206,8 +204,7 @@ namespace PelvaBex
         /// </summary>
         public static void ClearOverheals()
         {
-            int n = MaxTracked;
-            for (int i = 0; i < n; i++) { Drop(i); }
+            for (int i = 0; i < MaxTracked; i++) { Drop(i); }
         }
 
         /// <summary>

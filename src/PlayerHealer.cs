@@ -137,7 +137,6 @@ namespace PelvaBex
             _lastPulse = Time.time - (1f / PulseRate);
             _collider = ColliderOf(chest);
             _proxy = LocalProxy();
-            try { _ = health.max_Health; _ = health.curr_Health; } catch { }
             if (_proxy == null) Log.WarnOnce("noProxy", "[pheal] no TriggerRefProxy on the local rig. The heal will apply on this machine and NOT reach the patient. See the pass-4 note in PlayerHealer.");
         }
 
@@ -232,7 +231,6 @@ namespace PelvaBex
                 return;
             }
 
-            _ = _progress;
             _lastTick = UnityEngine.Time.time;
             // Progress adds the frame time of each tick, so the revive fires once ChannelSeconds
             // of ticks have built up.
@@ -257,7 +255,7 @@ namespace PelvaBex
             // When firing is not possible, nothing is revived. The instant paths try again on
             // every tick.
             if (!SdkRevive.CanFire) return;
-            try { bool ok = SdkRevive.Fire(chest.position, log); } catch (Exception ex) { if (log is not null) log.Msg("[previve] threw " + ex.GetType().Name); }
+            try { SdkRevive.Fire(chest.position, log); } catch (Exception ex) { if (log is not null) log.Msg("[previve] threw " + ex.GetType().Name); }
         }
     }
 }
