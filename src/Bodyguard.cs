@@ -683,7 +683,7 @@ namespace PelvaBex
                 _hitsLanded++;
                 try { s.AddThreat(me, ThreatBoost); } catch { }
                 try { s.target = me; } catch { }
-                if (Time.time - _lastTauntShout >= 3f)
+                if (Time.time - _lastTauntShout >= AggroCooldown)
                 {
                     _lastTauntShout = Time.time;
                     try { s.SetAgro(me); } catch { }
@@ -1058,7 +1058,7 @@ namespace PelvaBex
                         StandDown(_nav);
                         SilentTarget(sensors, _threat);
                         MarkShooter(_nav, _threat);
-                        if (now >= _nextOrder) { _nextOrder = now + 0.25f; WalkTo(_nav, dellPos); }
+                        if (now >= _nextOrder) { _nextOrder = now + OrderInterval; WalkTo(_nav, dellPos); }
                     }
                     else
                     {
@@ -1372,7 +1372,7 @@ namespace PelvaBex
                 // An Engaged NPC that still isn't in reach is pushed back to Agroed so it chases
                 // again, at most every 3 s. This shares lastFull with KeepOnTarget, so it also
                 // delays the next full re-aggro.
-                if (nav.mentalState == BehaviourBaseNav.MentalState.Engaged && now - lastFull >= 3f)
+                if (nav.mentalState == BehaviourBaseNav.MentalState.Engaged && now - lastFull >= AggroCooldown)
                 {
                     lastFull = now;
                     nav.SwitchMentalState(BehaviourBaseNav.MentalState.Agroed);
@@ -1565,8 +1565,8 @@ namespace PelvaBex
         /// </summary>
         static float[] ReadSpeeds(BehaviourBaseNav nav)
         {
-            var v = new float[5];
-            for (int i = 0; i < 5; i++) v[i] = float.NaN;
+            var v = new float[SpCount];
+            for (int i = 0; i < SpCount; i++) v[i] = float.NaN;
             try
             {
                 v[SpAgroed] = nav.agroedSpeed;
@@ -2106,14 +2106,14 @@ namespace PelvaBex
         /// </summary>
         static void RatPounce(AIBrain brain, TriggerRefProxy threat, MelonLogger.Instance log)
         {
-            if (brain == null || threat == null || Time.time - _lastLunge < 1.2f) return;
+            if (brain == null || threat == null || Time.time - _lastLunge < RatPounceInterval) return;
             try
             {
                 Vector3 from = PositionOfBrain(brain);
                 Vector3 target = ThreatBook.PositionOf(threat);
-                if (Vector3.Distance(from, target) > 3.5f) return;
+                if (Vector3.Distance(from, target) > RatPounceRange) return;
                 _lastLunge = Time.time;
-                brain.SetVelocity(Ballistic(from, target, 0.4f));
+                brain.SetVelocity(Ballistic(from, target, RatPounceFlight));
             }
             catch { }
         }
@@ -2237,7 +2237,7 @@ namespace PelvaBex
         /// </summary>
         static void Lunge(AIBrain brain, Vector3 from, TriggerRefProxy threat, MelonLogger.Instance log)
         {
-            if (brain == null || threat == null || Time.time - _lastLunge < 1.5f) return;
+            if (brain == null || threat == null || Time.time - _lastLunge < LungeInterval) return;
             try
             {
                 var nav = brain.behaviour;

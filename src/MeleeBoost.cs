@@ -51,7 +51,7 @@ public static class MeleeBoost
         _lastHeal[slot] = Time.time;
 
         // For example, an original cooldown of 2.0 s becomes 1.0 s.
-        float target = _original[slot] / 2.0f;
+        float target = _original[slot] / Multiplier;
 
         // Compare within a small epsilon.
         if (!Read(_brain[slot], out _, out float current)
