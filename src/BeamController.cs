@@ -306,13 +306,13 @@ namespace PelvaBex
             _offset = Vector3.Lerp(_offset, rel, a);
 
             // Clamp the lag of the smoothed offset behind the live one to MaxLag.
-            Vector3 ov = _offset - rel;
-            float loh = ov.magnitude;
+            Vector3 lag = _offset - rel;
+            float lagLength = lag.magnitude;
             // For example, a lag of 0.2 m scales by 0.05 / 0.2 = 0.25, leaving 0.05 m in the same
-            // direction. loh is above MaxLag here, so it is never zero.
-            if (loh > MaxLag)
+            // direction. lagLength is above MaxLag here, so it is never zero.
+            if (lagLength > MaxLag)
             {
-                _offset = rel + ov * (MaxLag / loh);
+                _offset = rel + lag * (MaxLag / lagLength);
             }
 
             // Chest motion is added without lag. Only the offset from the chest trails.

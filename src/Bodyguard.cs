@@ -596,9 +596,9 @@ namespace PelvaBex
                 catch { }
             }
 
-            float now2 = Vector3.Distance(PositionOfBrain(_guard), dellPos);
-            if (!_gunWalking && now2 > NoDellMin) _gunWalking = true;
-            else if (_gunWalking && now2 <= GunPostRadius - GunPostSettle) _gunWalking = false;
+            float guardToDell = Vector3.Distance(PositionOfBrain(_guard), dellPos);
+            if (!_gunWalking && guardToDell > GunPostRadius) _gunWalking = true;
+            else if (_gunWalking && guardToDell <= GunPostRadius - GunPostSettle) _gunWalking = false;
 
             if (_gunWalking)
             {
@@ -1046,10 +1046,10 @@ namespace PelvaBex
                     StopForcedAttack(_nav);
                     _lungeAt = -1f;
                     float distG = Vector3.Distance(PositionOfBrain(_guard), dellPos);
-                    // Hysteresis: walking starts beyond NoDellMin (3 m) from the player and stops
-                    // only at GunPostRadius - GunPostSettle = 1.5 m. Between the two the guard
-                    // keeps its current state.
-                    if (!_gunWalking && distG > NoDellMin) _gunWalking = true;
+                    // Hysteresis: walking starts beyond GunPostRadius (3 m) from the player and
+                    // stops only at GunPostRadius - GunPostSettle = 1.5 m. Between the two the
+                    // guard keeps its current state.
+                    if (!_gunWalking && distG > GunPostRadius) _gunWalking = true;
                     else if (_gunWalking && distG <= GunPostRadius - GunPostSettle) _gunWalking = false;
 
                     if (_gunWalking)
@@ -2056,9 +2056,9 @@ namespace PelvaBex
                 }
                 if (take == null) take = npc.transform.root.GetComponentInChildren<MuscleCollisionBroadcaster>();
                 if (take == null) return;
-                float maxHp2 = 1f;
-                try { maxHp2 = Mathf.Max(health.maxHitPoints, 0.01f); } catch { }
-                hit.damage = maxHp2 * CrabBiteNpcFraction;
+                float npcMaxHp = 1f;
+                try { npcMaxHp = Mathf.Max(health.maxHitPoints, 0.01f); } catch { }
+                hit.damage = npcMaxHp * CrabBiteNpcFraction;
                 hit.collider = take.GetComponent<Collider>();
                 take.ReceiveAttack(hit);
             }

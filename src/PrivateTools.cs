@@ -57,18 +57,18 @@ namespace PelvaBex
                 return;
             }
 
-            bool rAxisY;
+            bool rGrip;
             bool rPrimary;
             bool rMenu;
-            bool lAxisY;
+            bool lGrip;
             bool lPrimary;
             bool lMenu;
             try
             {
-                rAxisY = right.GetSecondaryInteractionButton();
+                rGrip = right.GetSecondaryInteractionButton();
                 rPrimary = right.GetPrimaryInteractionButton();
                 rMenu = right.GetBButton();
-                lAxisY = left.GetSecondaryInteractionButton();
+                lGrip = left.GetSecondaryInteractionButton();
                 lPrimary = left.GetPrimaryInteractionButton();
                 lMenu = left.GetBButton();
             }
@@ -79,7 +79,7 @@ namespace PelvaBex
             }
 
             // Crash save: all six buttons held together, once per hold.
-            if (rAxisY && rPrimary && rMenu && lAxisY && lPrimary && lMenu)
+            if (rGrip && rPrimary && rMenu && lGrip && lPrimary && lMenu)
             {
                 // The latch fires the crash save once per hold of all six buttons.
                 if (!_crashLatched)
@@ -97,7 +97,7 @@ namespace PelvaBex
             if (_crashLatched)
             {
                 // While latched, the respawn gesture is blocked until every button is up.
-                if (!rAxisY && !rPrimary && !rMenu && !lAxisY && !lPrimary && !lMenu)
+                if (!rGrip && !rPrimary && !rMenu && !lGrip && !lPrimary && !lMenu)
                     _crashLatched = false;
                 _lastY = lMenu;
                 return;
@@ -105,12 +105,12 @@ namespace PelvaBex
 
             // The left hand must not be holding anything. A failed check counts as holding, which
             // blocks the gesture.
-            bool xHeld = lAxisY && lPrimary && !LeftHandHolding();
+            bool triggersHeld = lGrip && lPrimary && !LeftHandHolding();
             // Only the frame where left B goes down counts as a press.
             bool yPress = lMenu && !_lastY;
             _lastY = lMenu;
 
-            if (!xHeld)
+            if (!triggersHeld)
             {
                 // Releasing the hold cancels a pending first tap.
                 ResetTaps();
