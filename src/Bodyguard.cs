@@ -862,27 +862,6 @@ namespace PelvaBex
         }
 
         /// <summary>
-        /// Two NaNs count as equal here, since NaN marks a value that was never read (see
-        /// ReadSpeeds and the _origDesired defaults).
-        /// </summary>
-        static bool SameF(float a, float b)
-        {
-            if (float.IsNaN(a) && float.IsNaN(b)) return true;
-            return Mathf.Abs(a - b) < 0.001f;
-        }
-        /// <summary>
-        /// Both null counts as the same. Otherwise only the common prefix is compared, so arrays of
-        /// different length can still match.
-        /// </summary>
-        static bool SameSpeeds(float[] a, float[] b)
-        {
-            if (a == null || b == null) return a == b;
-            for (int i = 0; i < a.Length && i < b.Length; i++)
-                if (!SameF(a[i], b[i])) return false;
-            return true;
-        }
-
-        /// <summary>
         /// Afterglow NPCs count as loyal only while they still have a threat.
         /// </summary>
         public static bool IsLoyal(BehaviourBaseNav nav)
